@@ -22,10 +22,11 @@ internal sealed class TestRound : Example.Round, IDisposable
     internal readonly StringWriter Log = new();
     internal RuntimeServer Runtime;
     private readonly TextWriter _console = Console.Out;
+    private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
 
     internal TestRound(string cfg, bool runtime = false, string serverToken = null)
     {
-        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+        Directory.SetCurrentDirectory(_folder);
         Console.SetOut(Log);
         if (runtime)
         {
@@ -84,5 +85,6 @@ internal sealed class TestRound : Example.Round, IDisposable
         CustomMessagingManager.Wire.Clear();
         Runtime?.Dispose();
         Console.SetOut(_console);
+        Directory.Delete(_folder, true);
     }
 }
