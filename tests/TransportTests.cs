@@ -54,7 +54,13 @@ public class TransportTests
         for (int offset = 44; offset < wav.Length; offset += 7000)
         {
             int length = Math.Min(7000, wav.Length - offset);
-            Send(round.HostGame, SpeechChunk, 1, writer => { writer.WriteValueSafe(9UL); writer.WriteValueSafe(offset); writer.WriteValueSafe(length); writer.WriteBytesSafe(wav[offset..(offset + length)]); });
+            Send(round.HostGame, SpeechChunk, 1, writer =>
+            {
+                writer.WriteValueSafe(9UL);
+                writer.WriteValueSafe(offset);
+                writer.WriteValueSafe(length);
+                writer.WriteBytesSafe(wav[offset..(offset + length)]);
+            });
         }
         Frames(0.1f);
         Assert.Null(masked.GetComponent<AudioSource>());
