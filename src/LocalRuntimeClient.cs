@@ -80,9 +80,12 @@ internal static class LocalRuntimeClient
             {
                 string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 // A body of JSON null yields an empty response instead of null.
-                var parsed = JsonConvert.DeserializeObject<RuntimeResponse>(body) ?? new RuntimeResponse();
+                RuntimeResponse parsed;
+                try { parsed = JsonConvert.DeserializeObject<RuntimeResponse>(body) ?? new RuntimeResponse(); }
+                catch (JsonException) when (!response.IsSuccessStatusCode) { parsed = new RuntimeResponse(); }
                 // The body is parsed before the status check so the service's own error text
-                // becomes the exception message, falling back to the numeric status.
+                // becomes the exception message, falling back to the numeric status when there is
+                // none or the body isn't JSON.
                 if (!response.IsSuccessStatusCode)
                     throw new InvalidOperationException(string.IsNullOrEmpty(parsed.error)
                         ? $"runtime HTTP {(int)response.StatusCode}"
