@@ -36,7 +36,7 @@ internal static class SpatialVoice
     internal static void Tick()
     {
         // Removes entries whose AudioSource was destroyed along with its enemy.
-        var stale = new System.Collections.Generic.List<ulong>();
+        var stale = new List<ulong>();
         foreach (var pair in Sources) if (pair.Value == null) stale.Add(pair.Key);
         foreach (var id in stale) Sources.Remove(id);
     }
